@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using PortalNetwork.Core;
 using UnityEngine;
@@ -18,6 +17,7 @@ namespace PortalNetwork
     }
 
     [HarmonyPatch(typeof(TeleportWorld), "Teleport")]
+    [HarmonyPriority(Priority.First)]
     internal static class TeleportPatch
     {
         private static bool Prefix(TeleportWorld __instance, Player player, ZNetView ___m_nview)
@@ -40,7 +40,7 @@ namespace PortalNetwork
             }
         }
 
-        private static bool Refused(TeleportWorld portal, Player player)
+        internal static bool Refused(TeleportWorld portal, Player player)
         {
             if (ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoPortals))
                 return true;

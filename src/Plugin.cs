@@ -7,10 +7,8 @@ using UnityEngine;
 
 namespace PortalNetwork
 {
-    [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency(Jotunn.Main.ModGuid)]
-    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
-    public sealed class Plugin : BaseUnityPlugin
+    // Настройки и покадровая работа старой версии; запускает их PortalNetworkPlugin.
+    internal static class Plugin
     {
         public const string Guid = "elralix.PortalNetwork";
         public const string Name = "Portal Network";
@@ -22,7 +20,7 @@ namespace PortalNetwork
         internal static ConfigEntry<int> MaxNameLength;
         internal static ConfigEntry<string> SelfTestMode;
 
-        private void Awake()
+        internal static void Awake(ConfigFile Config, BepInEx.Logging.ManualLogSource Logger)
         {
             Log = Logger;
             Enabled = Config.Bind("General", "Enabled", true,
@@ -35,11 +33,10 @@ namespace PortalNetwork
                 new AcceptableValueRange<int>(10, 40)));
             SelfTestMode = Config.Bind("Debug", "SelfTest", "Off",
                 "Только для тестовой копии. Run — создать три служебных портала «(st)» и записать в журнал их связи; Cleanup — удалить их по одному, проверяя связи; Off — выключено.");
-            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo($"{Name} {Version} loaded: Enabled={Enabled.Value}, MaxChildren={MaxChildren.Value}, SelfTest={SelfTestMode.Value}");
         }
 
-        private void Update()
+        internal static void Update()
         {
             try { if (Application.isBatchMode) SelfTest.Tick(); else ChoiceWindow.Update(); }
             catch (System.Exception exception) { Log.LogError($"Сеть порталов: Update: {exception}"); }

@@ -56,6 +56,7 @@ namespace PortalNetwork
         private void Awake()
         {
             _log = Logger;
+            Plugin.Awake(Config, Logger);
             // Toggle and ping both default to P, and the descriptions tell them apart by whether
             // the map is open. Travel home and set home share H, with set home needing Alt, so
             // each pair must stay apart by context or modifier.
@@ -137,6 +138,9 @@ namespace PortalNetwork
             PortalNetworkLocalization.Register();
             Network.PortalNetworkRpc.Register();
         }
+
+        // The older version's per-frame work: the self test on a dedicated server, the choice window elsewhere.
+        private void Update() => Plugin.Update();
 
         private void OnDestroy()
         {

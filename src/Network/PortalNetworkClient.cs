@@ -16,9 +16,10 @@ namespace PortalNetwork.Network
     internal static class PortalNetworkClient
     {
         /// <summary>
-        /// How far in front of the destination portal the player lands, in metres.
+        /// How far in front of the destination portal the player lands, in metres: clear of the
+        /// portal's trigger, so arriving doesn't enter it again.
         /// </summary>
-        private const float ExitDistance = 1f;
+        private const float ExitDistance = 2f;
 
         internal static bool CanUsePortals(Player player, TeleportWorld portal)
         {

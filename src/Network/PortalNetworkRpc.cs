@@ -150,26 +150,34 @@ namespace PortalNetwork.Network
         {
             ZDO zdo = ZDOMan.instance.GetZDO(package.ReadZDOID());
             int visibility = package.ReadInt();
-            if (zdo == null || !PortalRegistry.CanChange(PortalRegistry.ToInfo(zdo), PlayerIdentity.Resolve(sender))) yield break;
-            zdo.Set(PortalRegistry.VisibilityKey, visibility);
-            Changed(zdo);
+            Change(sender, zdo, PortalRegistry.CanChange, portal => portal.Set(PortalRegistry.VisibilityKey, visibility));
+            yield break;
         }
 
         private static IEnumerator OnSetNameLock(long sender, ZPackage package)
         {
             ZDO zdo = ZDOMan.instance.GetZDO(package.ReadZDOID());
             bool locked = package.ReadBool();
-            if (zdo == null || !PortalRegistry.CanChange(PortalRegistry.ToInfo(zdo), PlayerIdentity.Resolve(sender))) yield break;
-            zdo.Set(PortalRegistry.NameLockKey, locked);
-            Changed(zdo);
+            Change(sender, zdo, PortalRegistry.CanChange, portal => portal.Set(PortalRegistry.NameLockKey, locked));
+            yield break;
         }
 
         private static IEnumerator OnRename(long sender, ZPackage package)
         {
             ZDO zdo = ZDOMan.instance.GetZDO(package.ReadZDOID());
             string name = package.ReadString();
-            if (zdo == null || !PortalRegistry.CanRename(PortalRegistry.ToInfo(zdo), PlayerIdentity.Resolve(sender))) yield break;
-            zdo.Set(ZDOVars.s_tag, name);
+            Change(sender, zdo, PortalRegistry.CanRename, portal => portal.Set(ZDOVars.s_tag, name));
+            yield break;
+        }
+
+        /// <summary>
+        /// Writes the portal only when the sender, as the server resolves them, is allowed, then
+        /// tells every client about the changed portal.
+        /// </summary>
+        private static void Change(long sender, ZDO zdo, Func<PortalInfo, Requester, bool> allowed, Action<ZDO> write)
+        {
+            if (zdo == null || !allowed(PortalRegistry.ToInfo(zdo), PlayerIdentity.Resolve(sender))) return;
+            write(zdo);
             Changed(zdo);
         }
 

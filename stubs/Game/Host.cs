@@ -65,6 +65,7 @@ public static class GameHost
             Server = Client = null;
             Player.m_localPlayer = null;
             Player.m_debugMode = false;
+            Application.isBatchMode = false;
             Player.s_players.Clear();
             ZInput.instance = null;
             Minimap.instance = null;

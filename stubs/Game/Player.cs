@@ -72,7 +72,11 @@ public class Player : Humanoid
 
     public bool TakeInput() =>
         (Chat.instance == null || !Chat.instance.HasFocus()) && !Console.IsVisible() && !TextInput.IsVisible()
-        && !Menu.IsVisible() && !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Minimap.IsOpen();
+        && !Menu.IsVisible() && !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Minimap.IsOpen() && !IsTeleporting();
+
+    // A teleport takes the rest of its frame, without input.
+    private int m_teleportFrame = -1;
+    public bool IsTeleporting() => m_teleportFrame == Time.frameCount;
 
     public void Update()
     {
@@ -100,6 +104,7 @@ public class Player : Humanoid
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
+        m_teleportFrame = Time.frameCount;
         transform.position = pos;
         transform.rotation = rot;
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;

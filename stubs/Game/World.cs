@@ -161,7 +161,15 @@ public class Localization
     public static Localization instance => s_instance ??= new Localization();
     private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
 
-    private Localization() { }
+    // The game's own words for the tokens the mod shows.
+    private Localization()
+    {
+        foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome)))
+            m_words["biome_" + biome.ToString().ToLowerInvariant()] = Regex.Replace(biome.ToString(), "(?<=[a-z])(?=[A-Z])", " ");
+        m_words["KEY_Use"] = "E";
+        m_words["piece_portal_tag"] = "Tag";
+        m_words["msg_noteleport"] = "You can't teleport carrying that";
+    }
 
     public void AddWord(string key, string text) => m_words[key] = text;
 

@@ -444,7 +444,7 @@ namespace UnityEngine
             Behaviours.Clear();
             Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
             Time.deltaTime = 0.02f;
-            Time.frameCount = 0;
+            // The frame count goes on, as in a running game, so frame stamps from before never match again.
             Time.timeScale = 1f;
             Input.Clear();
             if (first != null) ExceptionDispatchInfo.Capture(first).Throw();

@@ -25,20 +25,9 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TMP_InputField : Selectable, IDeselectHandler
+    // Focus is set by whoever drives the stand-in (plumbing setter).
+    public class TMP_InputField : Selectable
     {
-        private string m_Text = "";
-        [NonSerialized] private bool _focused;
-        public string text { get => m_Text; set => m_Text = value ?? ""; }
-        public bool isFocused => _focused;
-        public void ActivateInputField()
-        {
-            if (!isActiveAndEnabled || !interactable) return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
-            _focused = true;
-        }
-        public void DeactivateInputField() => _focused = false;
-        public void OnDeselect(BaseEventData eventData) => DeactivateInputField();
-        private void OnDisable() => DeactivateInputField();
+        public bool isFocused { get; set; }
     }
 }

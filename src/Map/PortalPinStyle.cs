@@ -83,21 +83,21 @@ namespace PortalNetwork.Map
         }
 
         // The element drawn last is the one on top, so the given elements are moved to the end of their parent's children.
-        // When they already are, nothing is moved.
+        // When they already are, in list order, nothing is moved.
         private static void BringToFront(List<Transform> elements)
         {
             if (elements.Count == 0) return;
             Transform parent = elements[0].parent;
             if (parent == null) return;
             // Example: with 10 children and 3 elements, first is 7, and if all three already sit
-            // at sibling indexes 7 to 9 under this parent, nothing is moved.
+            // at sibling indexes 7 to 9 under this parent in list order, nothing is moved.
             int first = parent.childCount - elements.Count;
             bool already = true;
             foreach (Transform element in elements)
             {
                 // An element under a different parent also forces the move, although
                 // SetAsLastSibling then moves it within its own parent.
-                if (element.parent != parent || element.GetSiblingIndex() < first) { already = false; break; }
+                if (element.parent != parent || element.GetSiblingIndex() != first++) { already = false; break; }
             }
             if (already) return;
             // In list order, so the last element ends up on top.

@@ -182,10 +182,10 @@ namespace PortalNetwork.UI
         };
         private static Sprite _keySprite;
         /// <summary>
-        /// Set when the vanilla layout is not as expected, so Tick neither retries nor logs again
-        /// until Reset.
+        /// The keyboard hints whose vanilla layout was not as expected, so Tick neither retries nor
+        /// logs again for them; a new map UI is checked afresh.
         /// </summary>
-        private static bool _failed;
+        private static Transform _failed;
 
         private sealed class Hint
         {
@@ -223,7 +223,7 @@ namespace PortalNetwork.UI
                 ? Minimap.instance.m_largeRoot.transform.Find("KeyHints/keyboard_hints") : null;
             // Nothing is created or toggled while the keyboard hints are missing or hidden.
             if (keyboardHints == null || !keyboardHints.gameObject.activeInHierarchy) return;
-            if (Hints[0].Item == null && (_failed || !Create(keyboardHints))) return;
+            if (Hints[0].Item == null && (_failed == keyboardHints || !Create(keyboardHints))) return;
             bool rebuild = false;
             foreach (Hint hint in Hints)
             {
@@ -254,7 +254,7 @@ namespace PortalNetwork.UI
             // template for all text.
             if (source == null || source.Find("Label") == null)
             {
-                _failed = true;
+                _failed = keyboardHints;
                 PortalNetworkPlugin._log.LogWarning(
                     "Vanilla map key hints layout not as expected, not adding the portal key hints.");
                 return false;
@@ -374,7 +374,7 @@ namespace PortalNetwork.UI
                 hint.Item = null;
                 hint.BuiltFor = null;
             }
-            _failed = false;
+            _failed = null;
         }
     }
 }

@@ -135,6 +135,12 @@ namespace PortalNetwork.Tests
             EventSystem.current.PointAt(Row("Bravo").gameObject);
             Frames.Step();
             Assert.Equal(Color.Lerp(PortalPinStyle.PortalColor, Color.white, 0.45f), Pin("Bravo").m_iconElement.color);
+            // The lit pin is drawn on top, also when another portal pin was lit before it.
+            EventSystem.current.PointAt(Row("Alpha").gameObject);
+            Frames.Step();
+            EventSystem.current.PointAt(Row("Bravo").gameObject);
+            Frames.Step();
+            Assert.Equal(Pin("Bravo").m_uiElement.parent.childCount - 1, Pin("Bravo").m_uiElement.GetSiblingIndex());
             EventSystem.current.PointAt(null);
             Input.SetMousePosition(Minimap.instance.WorldToScreenPoint(C));
             Frames.Step();

@@ -13,7 +13,7 @@ using PortalNetwork.Core;
 /// doesn't also fire the debug keys; the gate is restored afterwards.
 /// </summary>
 [HarmonyPatch(typeof(Player), nameof(Player.Update))]
-[Feature("Combos skip debug keys")]
+[Feature(Feature)]
 internal static class Player_Update_DebugKeys_Patch
 {
     public const string Feature = "Combos skip debug keys";

@@ -4,15 +4,12 @@
  */
 namespace PortalNetwork.Patches;
 
-using System.Collections.Generic;
-
 /// <summary>
 /// Shared by the patches that make placed portals always look connected.
 /// </summary>
 internal static class PortalVisualPatches
 {
     public const string Feature = "Portals always look connected";
-    private static readonly HashSet<string> Logged = new();
 
     internal static bool IsPlacedPortal(TeleportWorld portal)
     {

@@ -42,8 +42,7 @@ namespace PortalNetwork.UI
         private const float RowHeight = 34f;
         private const float StarSize = 26f;
         /// <summary>
-        /// The width of the distance column. It is also the factor that scales outline fractions to
-        /// pixels, and at 64 it equals SpriteSize.
+        /// The width of the distance column.
         /// </summary>
         private const float DistanceWidth = 64;
         private const float IconButtonSize = 22f;
@@ -882,10 +881,9 @@ namespace PortalNetwork.UI
         /// <summary>Scales an outline given in fractions of the sprite up to its pixel size.</summary>
         private static Vector2[] Scale(Vector2[] outline)
         {
-            // Multiplies each fraction by DistanceWidth, 64, so a fraction of 0.5 lands at pixel
-            // 32.
+            // Multiplies each fraction by SpriteSize, 64, so a fraction of 0.5 lands at pixel 32.
             Vector2[] result = new Vector2[outline.Length];
-            for (int i = 0; i < outline.Length; i++) result[i] = outline[i] * DistanceWidth;
+            for (int i = 0; i < outline.Length; i++) result[i] = outline[i] * SpriteSize;
             return result;
         }
 
@@ -927,7 +925,7 @@ namespace PortalNetwork.UI
         {
             new Vector2(0.18f, 0.04f), new Vector2(0.42f, 0.04f), new Vector2(0.42f, 0.32f), new Vector2(0.58f, 0.32f), new Vector2(0.58f, 0.04f), new Vector2(0.82f, 0.04f),
             new Vector2(0.82f, 0.50f), new Vector2(0.96f, 0.50f), new Vector2(0.50f, 0.94f), new Vector2(0.04f, 0.50f), new Vector2(0.18f, 0.50f)
-        }.Select(point => point * DistanceWidth).ToArray();
+        }.Select(point => point * SpriteSize).ToArray();
 
         /// <summary>Rasterises an outline into a sprite, four coverage samples a pixel either way.</summary>
         private static Sprite PolygonSprite(Vector2[] points)

@@ -17,7 +17,7 @@ namespace PortalNetwork
 
         // План последней сверки: по нему во время ConnectPortals прячутся
         // порталы сети.
-        internal static NetworkPlan<ZDOID> BuildPlanForHiding() => _plan;
+        internal static NetworkPlan<ZDOID> PlanForHiding() => _plan;
 
         internal static void Reconcile()
         {
@@ -114,7 +114,7 @@ namespace PortalNetwork
         private static void Postfix(List<ZDO> __result)
         {
             if (!ServerLinks.Hiding) return;
-            var plan = ServerLinks.BuildPlanForHiding();
+            var plan = ServerLinks.PlanForHiding();
             __result.RemoveAll(z => plan.IsManaged(z.m_uid));
         }
     }

@@ -1,8 +1,4 @@
-using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace PortalNetwork

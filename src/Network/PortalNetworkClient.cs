@@ -5,7 +5,6 @@
  * to the home portal or back to the portal of the last trip. TravelTo is the one place that puts
  * the player in front of a portal and records the trip.
  */
-using System.Collections.Generic;
 using PortalNetwork.Home;
 using PortalNetwork.Map;
 using PortalNetwork.Portals;

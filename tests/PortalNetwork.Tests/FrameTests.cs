@@ -1,4 +1,4 @@
-// J14 to J18: the per-frame work (ping, player icons, portal looks, key handling, saving) and the rules under it.
+// The per-frame work (ping, player icons, portal looks, key handling, saving) and the rules under it.
 using System.Linq;
 using PortalNetwork.Core;
 using PortalNetwork.Portals;

@@ -1,4 +1,4 @@
-// J1 and J2: the plugin as the loader starts it, and SafePatcher's features.
+// The plugin as the loader starts it, and SafePatcher's features.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// J19 to J23: the older version's tag networks, choice window, name limit, self test and switch,
+// The older version's tag networks, choice window, name limit, self test and switch,
 // then the rules they rest on (NetworkPlan, PortalTag).
 using System.Collections.Generic;
 using System.Linq;

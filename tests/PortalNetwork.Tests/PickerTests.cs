@@ -1,4 +1,4 @@
-// J3 to J7: the map picker, its list panel, favourites and going back, and the rules under them.
+// The map picker, its list panel, favourites and going back, and the rules under them.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

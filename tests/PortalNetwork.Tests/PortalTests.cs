@@ -1,4 +1,4 @@
-// J8 to J13: home, visibility, names, portal icons, map key hints, hover text; and the server's rules they rest on.
+// Home, visibility, names, portal icons, map key hints, hover text; and the server's rules they rest on.
 using System.Linq;
 using Jotunn.Managers;
 using PortalNetwork.Home;
